@@ -1,0 +1,9 @@
+namespace QuickControls.Connection.Communication
+{
+    public enum DisconnectionType
+    {
+        None,
+        Comm,
+        Device
+    }
+}

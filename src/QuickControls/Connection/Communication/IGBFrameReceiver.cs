@@ -1,0 +1,7 @@
+namespace QuickControls.Connection.Communication
+{
+    public interface IGBFrameReceiver
+    {
+        void DidReceiveMessage(byte[] data);
+    }
+}

@@ -1,0 +1,7 @@
+namespace QuickControls.Connection.Communication
+{
+    public interface IGBFrameSender
+    {
+        void SendMessage(byte[] data);
+    }
+}

@@ -1,0 +1,9 @@
+using SPPMessageParser.SPPMessage;
+
+namespace QuickControls.Connection.Communication
+{
+    public interface IGBSPPMessageSender
+    {
+        void SendMessage(GBSPPMessage message);
+    }
+}

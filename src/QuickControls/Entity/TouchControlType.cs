@@ -1,0 +1,8 @@
+namespace QuickControls.Entity
+{
+    public enum TouchControlType : byte
+    {
+        Off,
+        On
+    }
+}

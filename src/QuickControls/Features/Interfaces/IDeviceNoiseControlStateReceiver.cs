@@ -1,0 +1,9 @@
+using QuickControls.Entity;
+
+namespace QuickControls.Features.Interfaces
+{
+    public interface IDeviceNoiseControlStateReceiver
+    {
+        void DidReceiveNoiseControlState(NoiseControls noiseControls);
+    }
+}

@@ -1,0 +1,7 @@
+namespace QuickControls.Features.Interfaces
+{
+    public interface IPlacementStatusReceiver
+    {
+        void DidReceivePlacementStatus(Entity.GBPlacementStatus placementStatusLeft, Entity.GBPlacementStatus placementStatusRight);
+    }
+}

@@ -32,13 +32,13 @@ namespace QuickControls.Connection
 
             switch (eventKind)
             {
-                case DeviceWatcherEventKind.Added:
+                case DeviceWatcherEventKind.Add:
                     LEWatcher_Added(updatedDeviceInformation);
                     break;
-                case DeviceWatcherEventKind.Updated:
+                case DeviceWatcherEventKind.Update:
                     LEWatcher_Updated(updatedDeviceInformation);
                     break;
-                case DeviceWatcherEventKind.Removed:
+                case DeviceWatcherEventKind.Remove:
                     LEWatcher_Removed(updatedDeviceInformation);
                     break;
             }

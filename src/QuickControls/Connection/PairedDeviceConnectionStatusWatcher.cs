@@ -2,12 +2,10 @@ using Microsoft.Toolkit.Uwp.Notifications;
 using QuickControls.AppService;
 using QuickControls.Connection.Communication;
 using QuickControls.Entity;
-using QuickControls.Features.CommonConnectionMessageSender;
 using QuickControls.Features.ExtendedStatus;
 using QuickControls.Features.NoiseControl;
 using QuickControls.Features.StatusChanges;
 using QuickControls.Features.TouchControl;
-using QuickControls.Utils;
 using SPPMessageParser;
 using System;
 using System.Threading;
@@ -15,8 +13,6 @@ using Windows.Devices.Bluetooth;
 using Serilog;
 using System.Linq;
 using Windows.Devices.Enumeration;
-using QuickControls.Connection.Communication.BluetoothClient;
-using QuickControls.Connection.Communication.Common;
 using Windows.Foundation;
 using System.Runtime.InteropServices;
 
@@ -170,6 +166,18 @@ namespace QuickControls.Connection
             PairedDeviceConnectionStatusWatcher.paireDeviceStartedEvent?.Invoke(this, null);
         }
 
+        /// <summary>
+        /// Undoes Start's subscription, so a later Start does not subscribe the handler twice.
+        /// </summary>
+        internal void Stop()
+        {
+            log.Debug($"Stop connection watcher for {this.deviceId}");
+            if (this.pairedDevice != null)
+            {
+                this.pairedDevice.ConnectionStatusChanged -= PairedDevice_ConnectionStatusChanged;
+            }
+        }
+
         public void ConnectionStatusChanged(bool _isConnected)
         {
             lock (this.connectionStatusLock)
@@ -256,10 +264,10 @@ namespace QuickControls.Connection
                 if (this.pairedDevice.Name != null && this.pairedDevice.Name.Length > 0) {
                     var kk = await DeviceInformation.FindAllAsync(BluetoothLEDevice.GetDeviceSelectorFromDeviceName(this.pairedDevice.Name));
                     log.Debug($"{kk.Count} LE devices found with  name {this.pairedDevice.Name}" );
-                    // Unpairing by name is only tried when two or fewer LE entries match, so a
-                    // name shared by more devices does not unpair unrelated hardware. An empty
-                    // result still sets deviceFound.
-                    if (kk.Count <= 2 && kk.Count >=0) {
+                    // Unpairing by name is only tried when one or two LE entries match, so a
+                    // name shared by more devices does not unpair unrelated hardware. With no
+                    // match, the container id search below runs instead.
+                    if (kk.Count <= 2 && kk.Count > 0) {
                         deviceFound = true;
                         foreach (var k in kk) {
                             var bleDevice = await BluetoothLEDevice.FromIdAsync(k.Id);

@@ -48,6 +48,33 @@ namespace QuickControls.Strings {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Case.
+        /// </summary>
+        public static string battery_case {
+            get {
+                return ResourceManager.GetString("battery_case", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Left.
+        /// </summary>
+        public static string battery_left {
+            get {
+                return ResourceManager.GetString("battery_left", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Right.
+        /// </summary>
+        public static string battery_right {
+            get {
+                return ResourceManager.GetString("battery_right", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Disconnect.
         /// </summary>
         public static string disconnect {
@@ -174,6 +201,15 @@ namespace QuickControls.Strings {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Earbud lights.
+        /// </summary>
+        public static string earbud_lights {
+            get {
+                return ResourceManager.GetString("earbud_lights", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to noise_control_off.
         /// </summary>
         public static string noise_control_off {
@@ -197,6 +233,15 @@ namespace QuickControls.Strings {
         public static string put_in_at_least_one_earbud {
             get {
                 return ResourceManager.GetString("put_in_at_least_one_earbud", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Active noise canceling.
+        /// </summary>
+        public static string settings_active_noise_canceling {
+            get {
+                return ResourceManager.GetString("settings_active_noise_canceling", resourceCulture);
             }
         }
         

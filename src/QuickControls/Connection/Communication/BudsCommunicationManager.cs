@@ -224,8 +224,8 @@ namespace QuickControls.Connection.Communication
         /// <summary>
         /// Reads one frame per call and then calls itself to read the next. The loop ends only when
         /// an exception occurs or the stream reports zero bytes. A frame is 0xFD, a little-endian
-        /// ushort, payload bytes and 0xDD. Only the low byte of the ushort gives the payload
-        /// length: 0x0105 means 5 bytes. The whole frame, with header and tail, is passed to
+        /// ushort, payload bytes and 0xDD. The low 10 bits of the ushort give the payload
+        /// length: 0x1105 means 261 bytes. The whole frame, with header and tail, is passed to
         /// frameReceiver only when the tail byte is 0xDD.
         /// </summary>
         private async void ReceivedDataStringLoop(DataReader QCDataReader)
@@ -259,10 +259,10 @@ namespace QuickControls.Connection.Communication
 
                     var length = QCDataReader.ReadUInt16();
 
-                    ushort dataLength = (ushort)(length & 0xff);
+                    ushort dataLength = (ushort)(length & 0x3ff);
 
-                    // The full two length bytes are kept in the frame, high byte included, even
-                    // though only the low byte sets the payload size.
+                    // The full two header bytes are kept in the frame, flag bits included, even
+                    // though only the low 10 bits set the payload size.
                     rawData.AddRange(BitConverter.GetBytes(length));
 
                     // A zero-length frame is logged and not forwarded. Its tail byte is not read

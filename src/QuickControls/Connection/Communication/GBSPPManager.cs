@@ -57,9 +57,6 @@ namespace QuickControls.Connection.Communication
             IGBSPPMessageSender sender = messageSender;
             if (sender == null)
             {
-                // This result is discarded, but the call still advances the shared sequence
-                // number, so the frame sent below carries the next number, not this one.
-                parser.BuildData(message);
                 messageQueue.Enqueue(message);
                 sendMessageFromQueue();
                 return;

@@ -59,7 +59,7 @@ namespace QuickControls.Connection.Communication
 
                 //BluetoothSetServiceState)(Not work) see 
                 //https://docs.microsoft.com/en-us/windows/win32/api/bluetoothapis/nf-bluetoothapis-bluetoothsetservicestate
-                int IOCTL_BTH_DISCONNECT_DEVICE = 0x41054;
+                int IOCTL_BTH_DISCONNECT_DEVICE = 0x41000C;
 
                 //https://docs.microsoft.com/en-us/windows/win32/api/bluetoothapis/nf-bluetoothapis-bluetoothfindfirstradio
                 var srchparam = new BLUETOOTH_FIND_RADIO_PARAMS();

@@ -8,8 +8,6 @@ namespace QuickControls.Tests
     {
         private readonly GBSPPMessageParserManager parser = new GBSPPMessageParserManager();
 
-        private static int Sequence(byte[] frame) => frame[2] >> 6;
-
         [Fact]
         public void BuiltFrameHasItsLayoutAndParsesBack()
         {
@@ -33,7 +31,7 @@ namespace QuickControls.Tests
             byte[] first = parser.BuildData(new GBSPPMessage { id = 0x60, type = GBSPPMessageType.Request });
             byte[] second = parser.BuildData(new GBSPPMessage { id = 0x60, type = GBSPPMessageType.Request });
 
-            Assert.Equal((Sequence(first) + 1) % 4, Sequence(second));
+            Assert.Equal((Link.Sequence(first) + 1) % 4, Link.Sequence(second));
             Assert.Equal(0, second[2] & 0x10);
             Assert.Equal(GBSPPMessageType.Request, parser.ParseData(second).type);
         }

@@ -38,7 +38,7 @@ namespace QuickControls.Tests
             link.SppManager.SendMessage(new GBSPPMessage { id = 0x90, payload = new byte[] { 0 } });
 
             Assert.Equal(2, link.Sent.Frames.Count);
-            Assert.Equal(((link.Sent.Frames[0][2] >> 6) + 1) % 4, link.Sent.Frames[1][2] >> 6);
+            Assert.Equal((Link.Sequence(link.Sent.Frames[0]) + 1) % 4, Link.Sequence(link.Sent.Frames[1]));
             Assert.Equal(new byte[] { 1 }, link.SentMessage(0).payload);
         }
 

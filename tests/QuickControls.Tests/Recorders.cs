@@ -63,5 +63,10 @@ namespace QuickControls.Tests
         }
 
         public GBSPPMessage SentMessage(int index) => Parser.ParseData(Sent.Frames[index]);
+
+        /// <summary>
+        /// The sequence number in the header's top two bits.
+        /// </summary>
+        public static int Sequence(byte[] frame) => frame[2] >> 6;
     }
 }

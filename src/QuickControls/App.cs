@@ -98,13 +98,14 @@ namespace QuickControls
 		}
 
 		/// <summary>
-		/// The resources are cleared before the theme dictionary is merged, so light and dark
-		/// dictionaries never stack.
+		/// The resources and merged dictionaries are cleared before the theme dictionary is merged,
+		/// so light and dark dictionaries never stack.
 		/// </summary>
 		private void SetThemeDictionary()
 		{
 			GetCurrentThemes();
 			Current.Resources.Clear();
+			Current.Resources.MergedDictionaries.Clear();
 			Current.Resources.MergedDictionaries.Add(new ResourceDictionary() { Source = new Uri("Styles/QC" + (currentAppTheme == 0 ? "Dark" : "Light") + "ThemeDictionary.xaml", UriKind.Relative) });
 		}
 
@@ -138,7 +139,8 @@ namespace QuickControls
 			DeviceInformationCollection btAllInfoCollection = await DeviceInformation.FindAllAsync(BluetoothDevice.GetDeviceSelector(), properties);
 			// This is the number of connected classic devices. CheckAllBTPairedStarted counts it
 			// down once per started event, and the LE scan runs only when it reaches zero. For
-			// example, 3 connected devices need 3 events before the LE devices are sent.
+			// example, 3 connected devices need 3 events before the LE devices are sent. With none
+			// connected, no event brings it to zero, so the scan runs at the end of this method.
 			instance.pairedDeviceCount = btInfoCollection.Count();
 			// The handler is attached before the connected devices are added below, so their
 			// started events are counted.
@@ -160,10 +162,15 @@ namespace QuickControls
 					deviceGetter.DeviceWatcher_Added(device);
 				}
 			}
+			if (btInfoCollection.Count == 0)
+			{
+				await SendLEDevicesToWatcher();
+			}
 		}
 
 		/// <summary>
-		/// The LE scan runs only on the event that brings the count to exactly zero.
+		/// With connected devices, the LE scan runs only on the event that brings the count to
+		/// exactly zero.
 		/// </summary>
 		private async void CheckAllBTPairedStarted(object sender, EventArgs e)
 		{
@@ -265,11 +272,10 @@ namespace QuickControls
 					if (!watchersStoppedForSleepStateUpdate)
 					{
 						LogTo.Debug("Already started watchers. No need to start again.");
-						return;
+						break;
 					}
 					watchersStoppedForSleepStateUpdate = false;
-					// The flag is cleared before the restart, so a second resume notice returns
-					// early.
+					// The flag is cleared before the restart, so a second resume notice skips it.
 					this.Dispatcher.Invoke(() => { StartAllStoppedConnWatchers(); });
 					break;
 				case PowerBroadcastType.PBT_APMSUSPEND:

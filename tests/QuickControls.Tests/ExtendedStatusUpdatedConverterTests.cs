@@ -45,8 +45,9 @@ namespace QuickControls.Tests
         [Theory]
         [InlineData(GBWearableDeviceType.Berry, 0x80, TouchControlType.On)]
         [InlineData(GBWearableDeviceType.Pearl, 0x01, TouchControlType.Off)]
+        [InlineData(GBWearableDeviceType.Jelly, 0x8C, TouchControlType.On)]
         [InlineData(GBWearableDeviceType.Attic, 0x01, TouchControlType.On)]
-        public void TouchLockIsBitSevenForBerryFamilyAndTheWholeByteForOthers(GBWearableDeviceType type, byte touch, TouchControlType locked)
+        public void TouchLockIsBitSevenExceptForBeanAndAtticWhereItIsTheWholeByte(GBWearableDeviceType type, byte touch, TouchControlType locked)
         {
             Assert.Equal(locked, Decode(type, touch: touch).touchControls.touchControlState);
         }

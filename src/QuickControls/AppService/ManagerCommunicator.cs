@@ -184,11 +184,18 @@ namespace QuickControls.AppService
         }
 
         /// <summary>
-        /// Each call builds a new connection and attaches the handlers again. connStatus records
-        /// the result of OpenAsync, which SendMessage and the Send* methods check before sending.
+        /// Each call releases the previous connection with its handlers, then builds a new one and
+        /// attaches them again. connStatus records the result of OpenAsync, which SendMessage and
+        /// the Send* methods check before sending.
         /// </summary>
         internal async Task<bool> OpenConnection()
         {
+            if (appServiceConnection != null)
+            {
+                appServiceConnection.RequestReceived -= AppServiceConnection_RequestReceived;
+                appServiceConnection.ServiceClosed -= AppServiceConnection_ServiceClosed;
+                appServiceConnection.Dispose();
+            }
             appServiceConnection = new AppServiceConnection();
             appServiceConnection.PackageFamilyName = "SAMSUNGELECTRONICSCO.LTD.GalaxyBuds_3c1yjt4zspk6g";
             appServiceConnection.AppServiceName = "com.samsung.PairedDeviceIdProvider";
@@ -226,8 +233,8 @@ namespace QuickControls.AppService
         }
 
         /// <summary>
-        /// Returns null without sending while the connection status is anything other than Success.
-        /// Callers must handle a null result.
+        /// Returns null without sending while the connection status is anything other than Success,
+        /// and when the send fails. Callers must handle a null result.
         /// </summary>
         private async Task<object> SendMessage(string request)
         {
@@ -242,7 +249,16 @@ namespace QuickControls.AppService
                 return (object)null;
             }
             ValueSet valueSet = new ValueSet() { { "COMMAND", (object)request } };
-            return (object)await this.appServiceConnection?.SendMessageAsync(valueSet);
+            try
+            {
+                return (object)await this.appServiceConnection?.SendMessageAsync(valueSet);
+            }
+            catch (Exception ex)
+            {
+                // The connection can close or be dropped after the status check.
+                LazyAnotarLogger.Value.Error(ex.Message);
+                return (object)null;
+            }
         }
 
         /// <summary>
@@ -793,7 +809,16 @@ namespace QuickControls.AppService
             noiseControl
           }
         };
-                await appServiceConnection?.SendMessageAsync(valueSet);
+                // The connection can close or be dropped after the status check; the failed
+                // send is logged, as an exception here would end the process.
+                try
+                {
+                    await appServiceConnection?.SendMessageAsync(valueSet);
+                }
+                catch (Exception ex)
+                {
+                    LazyAnotarLogger.Value.Error(ex.Message);
+                }
             }
         }
 
@@ -824,7 +849,14 @@ namespace QuickControls.AppService
             (int) broadcastType
           }
         };
-                await appServiceConnection?.SendMessageAsync(valueSet);
+                try
+                {
+                    await appServiceConnection?.SendMessageAsync(valueSet);
+                }
+                catch (Exception ex)
+                {
+                    LazyAnotarLogger.Value.Error(ex.Message);
+                }
             }
         }
 
@@ -852,7 +884,14 @@ namespace QuickControls.AppService
             (object)"SETTINGS_CONNECTED_BUDS_LIST_COMPLETED"
           }
         };
-                await appServiceConnection?.SendMessageAsync(valueSet);
+                try
+                {
+                    await appServiceConnection?.SendMessageAsync(valueSet);
+                }
+                catch (Exception ex)
+                {
+                    LazyAnotarLogger.Value.Error(ex.Message);
+                }
             }
         }
 

@@ -35,7 +35,8 @@ namespace QuickControls.Connection
             {
                 while (retryCount-- > 0 && (connStatus != GattCommunicationStatus.Success))
                 {
-                    // Each attempt reopens the device and overwrites the previous reference.
+                    // Each attempt releases the device of the previous one and reopens it.
+                    this.leDevice?.Dispose();
                     this.leDevice = await BluetoothLEDevice.FromIdAsync(leDeviceID);
                     // Uncached forces a live query of the device, so the returned status reflects
                     // whether it was reachable now.
@@ -49,7 +50,7 @@ namespace QuickControls.Connection
                     this.connStatus = bleServices.Status;
                 }
             }
-            catch (Exception e) { Log.Error("Connect LE Error", e); }
+            catch (Exception e) { Log.Error(e, "Connect LE Error"); }
         }
 
         public async Task DisconnectLeAsync()
@@ -71,7 +72,7 @@ namespace QuickControls.Connection
                 this.leDevice?.Dispose();
                 this.leDevice = null;
             }
-            catch (Exception e) { Log.Error("Disconnect LE Error", e); }
+            catch (Exception e) { Log.Error(e, "Disconnect LE Error"); }
         }
     }
 }

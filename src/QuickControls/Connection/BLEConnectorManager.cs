@@ -15,8 +15,8 @@ namespace QuickControls.Connection
     public class BLEConnectorManager
     {
         /// <summary>
-        /// Connectors accumulate across calls and are never removed here, so disconnect and status
-        /// checks cover all earlier ones too.
+        /// The connectors of the latest connect call; each call releases and drops the earlier
+        /// ones, so the status check covers only the endpoints it connected.
         /// </summary>
         private List<BLEConnector> leConnectors = new List<BLEConnector>();
 
@@ -31,6 +31,8 @@ namespace QuickControls.Connection
                 Log.Debug("Getting LE addresses for " + bluetoothAddress);
                 var leAddresses = await GetLeAddresses(bluetoothAddress);
                 Log.Debug("LE addresses for BT " + bluetoothAddress + " are: " + Newtonsoft.Json.JsonConvert.SerializeObject(leAddresses, Newtonsoft.Json.Formatting.Indented));
+                await DisconnectBLEDevicesAsync();
+                leConnectors.Clear();
 
                 List<Task> tasks = new List<Task>();
                 for (int i = 0; i < leAddresses.Length; i++)
@@ -64,7 +66,7 @@ namespace QuickControls.Connection
             }
             catch (Exception e)
             {
-                Log.Error("[BLE Connector Exception] Connect BLE failed for: ", e);
+                Log.Error(e, "[BLE Connector Exception] Connect BLE failed for: " + bluetoothAddress);
             }
             return false;
         }

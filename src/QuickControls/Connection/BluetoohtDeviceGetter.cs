@@ -27,15 +27,29 @@ namespace QuickControls.Connection
         static Lazy<ILogger> LazyAnotarLogger = new Lazy<ILogger>(Log.ForContext<BluetoohtDeviceGetter>, LazyThreadSafetyMode.PublicationOnly);
 
         /// <summary>
-        /// async void: callers cannot await this or catch its exceptions, and a failure in
-        /// CreateFromIdAsync is not caught here.
+        /// async void: callers cannot await this or catch its exceptions, so a failure in
+        /// CreateFromIdAsync is caught and logged here.
         /// </summary>
         public async void UpdateReceived(DeviceWatcherEventKind eventKind, string updatedDeviceId)
         {
             LazyAnotarLogger.Value.Debug("UpdateReceived");
             // The full DeviceInformation is fetched again by id so the handlers can read its
             // properties; the switch runs only after this lookup completes.
-            var deviceInfo = await DeviceInformation.CreateFromIdAsync(updatedDeviceId);
+            DeviceInformation deviceInfo;
+            try
+            {
+                deviceInfo = await DeviceInformation.CreateFromIdAsync(updatedDeviceId);
+            }
+            catch (Exception e)
+            {
+                LazyAnotarLogger.Value.Error(e.Message);
+                // A removed device often can no longer be looked up; its entries go by id alone.
+                if (eventKind == DeviceWatcherEventKind.Remove)
+                {
+                    DeviceWatcher_Removed(updatedDeviceId);
+                }
+                return;
+            }
             switch (eventKind)
             {
                 case DeviceWatcherEventKind.Add:
@@ -46,7 +60,7 @@ namespace QuickControls.Connection
                     DeviceWatcher_Updated(deviceInfo);
                     break;
                 case DeviceWatcherEventKind.Remove:
-                    DeviceWatcher_Removed(deviceInfo);
+                    DeviceWatcher_Removed(deviceInfo.Id);
                     break;
 
                 default:
@@ -81,18 +95,17 @@ namespace QuickControls.Connection
             }
         }
 
-        public void DeviceWatcher_Removed(DeviceInformation deviceInfo)
+        public void DeviceWatcher_Removed(string deviceId)
         {
             try
             {
-                deviceInfo.Properties.TryGetValue("System.Devices.Aep.IsConnected", out var value);
-                LazyAnotarLogger.Value.Debug(string.Format("QC BT watcher removed: {0} {1}", deviceInfo.Id, value));
+                LazyAnotarLogger.Value.Debug(string.Format("QC BT watcher removed: {0}", deviceId));
                 // ToList copies the matching entries first so the dictionary is not changed while
                 // it is being enumerated. Every container id mapped to this device id is removed.
-                foreach (var item in ManagerCommunicator.SharedInstance.containerAndIdDict.Where(item => item.Value == deviceInfo.Id).ToList())
+                foreach (var item in ManagerCommunicator.SharedInstance.containerAndIdDict.Where(item => item.Value == deviceId).ToList())
                     ManagerCommunicator.SharedInstance.containerAndIdDict.Remove(item.Key);
                 // nameAndIdDict is not cleaned up on removal, so its id lists keep stale entries.
-                _devices.Remove(deviceInfo.Id);
+                _devices.Remove(deviceId);
             }
             catch (Exception ex)
             {
@@ -126,10 +139,11 @@ namespace QuickControls.Connection
 
                 BluetoothDevice bluetoothDevice = await BluetoothDevice.FromIdAsync(deviceInfo.Id);
                 
-                if (!ManagerCommunicator.SharedInstance.nameAndIdDict.ContainsKey(bluetoothDevice.Name))
+                // TryAdd both checks and adds, so a concurrent Added for the same name falls to
+                // the else branch, where the list is locked while the id is added.
+                if (ManagerCommunicator.SharedInstance.nameAndIdDict.TryAdd(bluetoothDevice.Name, new List<string> { bluetoothDevice.DeviceId }))
                 {
                     LazyAnotarLogger.Value.Debug("Adding " + bluetoothDevice.Name + " " + bluetoothDevice.DeviceId);
-                    ManagerCommunicator.SharedInstance.nameAndIdDict.TryAdd(bluetoothDevice.Name, new List<string> { bluetoothDevice.DeviceId });
                 }
                 else
                 {
@@ -137,7 +151,11 @@ namespace QuickControls.Connection
 
                     // The same id can be added twice to a name's list when Added runs more than
                     // once for one device.
-                    ManagerCommunicator.SharedInstance.nameAndIdDict[bluetoothDevice.Name].Add(bluetoothDevice.DeviceId);
+                    var ids = ManagerCommunicator.SharedInstance.nameAndIdDict[bluetoothDevice.Name];
+                    lock (ids)
+                    {
+                        ids.Add(bluetoothDevice.DeviceId);
+                    }
                 }
                 _devices.Add(deviceInfo.Id);
             }

@@ -19,16 +19,30 @@ namespace QuickControls.Connection
         /// the same id replaces the value.
         /// </summary>
         public static Dictionary<string, string> containerIdDict = new Dictionary<string, string>();
+        /// <summary>
+        /// The device object subscribed for each LE id, kept on the dispatcher thread like
+        /// containerIdDict, so a repeated Added event can release the earlier one.
+        /// </summary>
+        static Dictionary<string, BluetoothLEDevice> subscribedDevices = new Dictionary<string, BluetoothLEDevice>();
         static readonly Lazy<ILogger> LazyAnotarLogger = new Lazy<ILogger>(Log.ForContext<LEDeviceConnectionStatusWatcher>, LazyThreadSafetyMode.PublicationOnly);
         /// <summary>
         /// Entry point for watcher events. The kind decides the handler, and an unknown kind is
-        /// fetched and then ignored. As async void, an exception from CreateFromIdAsync is not
-        /// caught here and does not reach the caller.
+        /// fetched and then ignored. As async void, an exception from CreateFromIdAsync could not
+        /// reach the caller, so it is logged here and the event is dropped.
         /// </summary>
         public async void UpdateReceived(DeviceWatcherEventKind eventKind, string updatedDeviceId)
         {
             LazyAnotarLogger.Value.Debug("UpdateReceived");
-            DeviceInformation updatedDeviceInformation = await DeviceInformation.CreateFromIdAsync(updatedDeviceId);
+            DeviceInformation updatedDeviceInformation;
+            try
+            {
+                updatedDeviceInformation = await DeviceInformation.CreateFromIdAsync(updatedDeviceId);
+            }
+            catch (Exception e)
+            {
+                LazyAnotarLogger.Value.Error(e.Message);
+                return;
+            }
 
             switch (eventKind)
             {
@@ -125,7 +139,7 @@ namespace QuickControls.Connection
 
                         // Fallback for endpoints with no usable container id. It matches by the LE
                         // device's advertised name instead.
-                        var bluetooth = await BluetoothLEDevice.FromIdAsync(deviceInfo.Id);
+                        using var bluetooth = await BluetoothLEDevice.FromIdAsync(deviceInfo.Id);
 
                         var allDevices2 = await DeviceInformation.FindAllAsync(BluetoothDevice.GetDeviceSelectorFromDeviceName(bluetooth.Name));
 
@@ -196,9 +210,15 @@ namespace QuickControls.Connection
                         }
                         LazyAnotarLogger.Value.Debug("QC LE watcher added: " + bluetooth.DeviceId + ", " + bluetooth.Name);
                         BluetoothLEDevice deviceI = bluetooth;
-                        // Each Added event adds a new subscription on a new BluetoothLEDevice
-                        // object. The event is raised per object, so one handler per Added is
-                        // attached.
+                        // Each Added event subscribes on a new BluetoothLEDevice object. The event
+                        // is raised per object, so the object from an earlier Added for this id is
+                        // unsubscribed and released, leaving one handler per device.
+                        if (subscribedDevices.TryGetValue(deviceInfo.Id, out BluetoothLEDevice earlier))
+                        {
+                            earlier.ConnectionStatusChanged -= Device_ConnectionStatusChanged;
+                            earlier.Dispose();
+                        }
+                        subscribedDevices[deviceInfo.Id] = deviceI;
                         deviceI.ConnectionStatusChanged += Device_ConnectionStatusChanged;
                         // The event fires only on a change, so an already connected device is
                         // reported once by hand. A device that starts out disconnected is not

@@ -162,6 +162,7 @@ namespace QuickControls.Connection.Communication
                         {
                             string deviceID = budsDevice?.DeviceId ?? "Unknown Device ID";
                             ConnectionFailed?.Invoke(this, $"Service not discovered. Id {deviceID}. Retry count {serviceFoundRetryCount}");
+                            DeviceConnectionProcessCompletedEvent?.Invoke(null, deviceToConnectId);
                             DisconnectSocket();
                             return;
                         }
@@ -213,6 +214,7 @@ namespace QuickControls.Connection.Communication
                 string deviceID = budsDevice?.DeviceId ?? "Unknown Device ID";
                 ConnectionFailed?.Invoke(this, "Id " + deviceID);
                 DeviceConnectionProcessCompletedEvent?.Invoke(null, deviceToConnectId);
+                DisconnectSocket();
             }
 
 
@@ -223,10 +225,10 @@ namespace QuickControls.Connection.Communication
 
         /// <summary>
         /// Reads one frame per call and then calls itself to read the next. The loop ends only when
-        /// an exception occurs or the stream reports zero bytes. A frame is 0xFD, a little-endian
-        /// ushort, payload bytes and 0xDD. The low 10 bits of the ushort give the payload
-        /// length: 0x1105 means 261 bytes. The whole frame, with header and tail, is passed to
-        /// frameReceiver only when the tail byte is 0xDD.
+        /// an exception occurs or the stream reports zero bytes, and either way the socket is
+        /// released. A frame is 0xFD, a little-endian ushort, payload bytes and 0xDD. The low 10
+        /// bits of the ushort give the payload length: 0x1105 means 261 bytes. The whole frame,
+        /// with header and tail, is passed to frameReceiver only when the tail byte is 0xDD.
         /// </summary>
         private async void ReceivedDataStringLoop(DataReader QCDataReader)
         {
@@ -242,6 +244,7 @@ namespace QuickControls.Connection.Communication
                 {
                     LazyAnotarLogger.Value.Debug("Device disconnected");
                     ConnectionFailed?.Invoke(this, "Device disconnected");
+                    DisposeSocketAndDevices();
                     return;
                 }
 
@@ -281,7 +284,7 @@ namespace QuickControls.Connection.Communication
 
                         var tailByte = QCDataReader.ReadByte();
 
-                        LazyAnotarLogger.Value.Debug("[Rx]" + rawData.ToArray());
+                        LazyAnotarLogger.Value.Debug("[Rx]" + BitConverter.ToString(rawData.ToArray()));
 
                         if (tailByte != 0xDD)
                         {

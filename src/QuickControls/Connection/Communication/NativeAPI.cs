@@ -135,7 +135,8 @@ namespace QuickControls.Connection.Communication
 
         /// <summary>
         /// isEnable is passed on as the service flags value. The first radio that reports the
-        /// device gets the new state, and at most 10 radios are tried.
+        /// device gets the new state, and at most 10 radios are tried. Each radio handle is closed
+        /// once it is done with.
         /// </summary>
         public static void SetBluetoothServiceStatus(ulong addr, Guid serviceRef, uint isEnable)
         {
@@ -153,9 +154,9 @@ namespace QuickControls.Connection.Communication
                 {
                     uint errValue = BluetoothGetDeviceInfo(radioHandle, ref info);
 
-                    // Checks the address after the lookup; the return code of
-                    // BluetoothGetDeviceInfo is not checked.
-                    if (info.Address == addr)
+                    // The address is preset, so only the return code tells whether this radio
+                    // knows the device; ERROR_SUCCESS is 0.
+                    if (errValue == 0)
                     {
                         errValue = BluetoothSetServiceState(radioHandle, ref info, ref serviceRef, isEnable);
 
@@ -164,11 +165,16 @@ namespace QuickControls.Connection.Communication
                         break;
                     }
 
+                    CloseHandle(radioHandle);
                     // A failed advance sets the handle to zero, which ends the loop.
                     if (!BluetoothFindNextRadio(radioEnumHandle, ref radioHandle))
                     {
                         radioHandle = IntPtr.Zero;
                     }
+                }
+                if (radioHandle != IntPtr.Zero)
+                {
+                    CloseHandle(radioHandle);
                 }
 
                 // The enumeration handle is closed only on the normal path; an exception skips

@@ -58,18 +58,17 @@ namespace QuickControls.Features.ExtendedStatus
             this.entity.batteryStatus.cradleCharge = message.payload[CRADLE_BUD_CHARGE_INDEX];
             this.entity.noiseControls.noiseControlType = (NoiseControlType)message.payload[NOISE_CONTROLS_INDEX];
 
-            if (entity.earbudType == GBWearableDeviceType.Berry ||
-                entity.earbudType == GBWearableDeviceType.Zenith ||
-                entity.earbudType == GBWearableDeviceType.Pearl ||
-                entity.earbudType == GBWearableDeviceType.Piano
+            if (entity.earbudType != GBWearableDeviceType.Bean &&
+                entity.earbudType != GBWearableDeviceType.Attic
             )
             {
-                // On these types bit 7 alone is the lock flag. For example, 0x8C gives locked,
-                // with the double- and single-tap flags set.
+                // On types with gesture flags bit 7 alone is the lock flag. For example, 0x8C
+                // gives locked, with the double- and single-tap flags set.
                 this.entity.touchControls.touchControlState = (TouchControlType)((message.payload[TOUCHPAD_LOCK_STATUS_INDEX] & 0x80) == 0x80 ? (1) : (0));
             }
             else
             {
+                // Bean and Attic carry the lock state alone, as LockTouchpadConverter sends it.
                 this.entity.touchControls.touchControlState = (TouchControlType)message.payload[TOUCHPAD_LOCK_STATUS_INDEX];
             }
 

@@ -34,20 +34,19 @@ namespace QuickControls.Connection
         {
             LazyAnotarLogger.Value.Debug("UpdateReceived");
             // The full DeviceInformation is fetched again by id so the handlers can read its
-            // properties; the switch runs only after this lookup completes.
-            DeviceInformation deviceInfo;
+            // properties; the switch runs only after this lookup completes. Removal needs only the
+            // id, and a removed device often can no longer be looked up, so it skips the lookup.
+            DeviceInformation deviceInfo = null;
             try
             {
-                deviceInfo = await DeviceInformation.CreateFromIdAsync(updatedDeviceId);
+                if (eventKind != DeviceWatcherEventKind.Remove)
+                {
+                    deviceInfo = await DeviceInformation.CreateFromIdAsync(updatedDeviceId);
+                }
             }
             catch (Exception e)
             {
                 LazyAnotarLogger.Value.Error(e.Message);
-                // A removed device often can no longer be looked up; its entries go by id alone.
-                if (eventKind == DeviceWatcherEventKind.Remove)
-                {
-                    DeviceWatcher_Removed(updatedDeviceId);
-                }
                 return;
             }
             switch (eventKind)
@@ -60,7 +59,7 @@ namespace QuickControls.Connection
                     DeviceWatcher_Updated(deviceInfo);
                     break;
                 case DeviceWatcherEventKind.Remove:
-                    DeviceWatcher_Removed(deviceInfo.Id);
+                    DeviceWatcher_Removed(updatedDeviceId);
                     break;
 
                 default:

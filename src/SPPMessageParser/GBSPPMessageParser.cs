@@ -6,7 +6,7 @@ using System.Text;
 
 namespace SPPMessageParser
 {
-    class GBSPPMEssageParser
+    class GBSPPMessageParser
     {
         /// <summary>
         /// Frame layout: SOM, 2-byte little-endian header, id, payload, 2-byte CRC of id and
@@ -41,29 +41,29 @@ namespace SPPMessageParser
             return sppPayload.ToArray();
         }
 
-        private byte[] BuildFrameHeader(int messageContentLen, SPPMessage.GBSPPMessageFragmentType fragmentType, SPPMessageParser.SPPMessage.GBSPPMessageType messageType, ushort sequenceNumber)
+        private byte[] BuildFrameHeader(int messageContentLen, SPPMessage.GBSPPMessageFragmentType fragmentType, SPPMessage.GBSPPMessageType messageType, ushort sequenceNumber)
         {
             ushort framehdr = 0;
 
             // add sequece Number
-            framehdr = (ushort)(framehdr | (sequenceNumber << 14));
+            framehdr = (ushort)(framehdr | (sequenceNumber << HeaderDataBitShiftingNumber.SequenceNumber));
 
             // add isFragmented
             if (fragmentType == SPPMessage.GBSPPMessageFragmentType.Fragmented)
             {
-                framehdr = (ushort)(framehdr | 0x2000);
+                framehdr = (ushort)(framehdr | HeaderBuildMask.FragmentEnabled);
             }
 
             // add message tyep ( request or response )
-            if (messageType == SPPMessageParser.SPPMessage.GBSPPMessageType.Response)
+            if (messageType == SPPMessage.GBSPPMessageType.Response)
             {
-                framehdr = (ushort)(framehdr | 0x1000);
+                framehdr = (ushort)(framehdr | HeaderBuildMask.MsgTypeResponse);
             }
 
             // add message contents Length. + MessageID length(1) + CRC FIELD LENGTH(2)
-            ushort lengthOfMessage = (ushort)(messageContentLen + 1 + 2);
+            ushort lengthOfMessage = (ushort)(messageContentLen + FrameDataLength.MsgId + FrameDataLength.CRC);
             // Lengths above 1023 wrap into 10 bits and do not spill into the flag bits.
-            lengthOfMessage = (ushort)(lengthOfMessage & 0x3ff);
+            lengthOfMessage = (ushort)(lengthOfMessage & HeaderBuildMask.PayloadLenBits);
 
             framehdr = (ushort)(framehdr | lengthOfMessage);
 
@@ -97,22 +97,22 @@ namespace SPPMessageParser
             int dataLen = data.Count();
 
             // minimum length Check-
-            if (dataLen < (int)Common.FrameDataLength.SOMPlusHeaderPlusMessageId + (int)Common.FrameDataLength.CRCPlusEOM)
+            if (dataLen < Common.FrameDataLength.SOMPlusHeaderPlusMessageId + Common.FrameDataLength.CRCPlusEOM)
             {
                 return message;
             }
 
             // Reads bytes 1 and 2, the header, in little-endian order.
-            ushort headerValue = System.BitConverter.ToUInt16(data.SubArray(1, 3), 0);
+            ushort headerValue = System.BitConverter.ToUInt16(data.SubArray(FrameStartIndex.Header, FrameStartIndex.MessageId), 0);
 
             // isFragmented
-            message.fragmentType = (headerValue & 0x2000) != 0 ? SPPMessage.GBSPPMessageFragmentType.Fragmented : SPPMessage.GBSPPMessageFragmentType.NonFragmented;
+            message.fragmentType = (headerValue & HeaderParseMask.Fragment) != 0 ? SPPMessage.GBSPPMessageFragmentType.Fragmented : SPPMessage.GBSPPMessageFragmentType.NonFragmented;
 
             // is Response
-            message.type = (headerValue & 0x1000) == 0 ? SPPMessageParser.SPPMessage.GBSPPMessageType.Request : SPPMessage.GBSPPMessageType.Response;
+            message.type = (headerValue & HeaderParseMask.MsgType) == 0 ? SPPMessage.GBSPPMessageType.Request : SPPMessage.GBSPPMessageType.Response;
 
             // Content Length
-            int contentLen = headerValue & 0x3ff;
+            int contentLen = headerValue & HeaderParseMask.PayloadLength;
 
             // content Length
             if (4 + contentLen > dataLen)
@@ -121,10 +121,10 @@ namespace SPPMessageParser
             }
 
             // message ID
-            message.id = data[3];
+            message.id = data[FrameStartIndex.MessageId];
 
             // payload
-            message.payload = data.SubArray<byte>(4, dataLen - 3);
+            message.payload = data.SubArray<byte>(FrameStartIndex.Payload, dataLen - FrameDataLength.CRCPlusEOM);
 
             return message;
         }
@@ -149,9 +149,9 @@ namespace SPPMessageParser
             }
 
             // CRC 계산 대상 계산
-            byte[] targetDataToCheckCRC = data.SubArray<byte>(3, dataLen - 3);
+            byte[] targetDataToCheckCRC = data.SubArray<byte>(FrameStartIndex.MessageId, dataLen - FrameDataLength.CRCPlusEOM);
 
-            byte[] crcFrameInData = data.SubArray<byte>(dataLen - 3, dataLen - 1);
+            byte[] crcFrameInData = data.SubArray<byte>(dataLen - FrameDataLength.CRCPlusEOM, dataLen - FrameDataLength.EOM);
 
 
             if (!targetDataToCheckCRC.CalculateCRC16().SequenceEqual(crcFrameInData))

@@ -7,11 +7,11 @@ namespace SPPMessageParser
         // static variable
         private static ushort sequenceNumber = 0;
         // instance variable
-        private GBSPPMEssageParser msgParser;
+        private GBSPPMessageParser msgParser;
 
         public GBSPPMessageParserManager()
         {
-            msgParser = new GBSPPMEssageParser();
+            msgParser = new GBSPPMessageParser();
         }
 
         public byte[] BuildData(GBSPPMessage message)

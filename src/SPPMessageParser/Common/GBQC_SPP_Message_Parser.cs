@@ -28,7 +28,7 @@ namespace SPPMessageParser.Common
     {
         public const int SOM = 0;
         public const int Header = 1;
-        public const int MessgeId = 3;
+        public const int MessageId = 3;
         public const int Payload = 4;
         public const int Fragment = 4;
         public const int FragmentPayload = 8;

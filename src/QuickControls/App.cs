@@ -57,7 +57,7 @@ namespace QuickControls
 		/// </summary>
 		public event EventHandler<(int currentAppTheme, int currentSystemTheme)> themeChanged;
 		internal ObservableCollection<string> deviceIds = new ObservableCollection<string>();
-		internal BluetoohtDeviceGetter deviceGetter;
+		internal BluetoothDeviceGetter deviceGetter;
 		internal LEDeviceConnectionStatusWatcher leConnWatcher = new LEDeviceConnectionStatusWatcher();
 		private HashSet<string> connectedBTDevicesList = new HashSet<string>();
 		private readonly string[] properties = new[] { "System.Devices.Aep.ContainerId", "System.Devices.Aep.IsConnected" };
@@ -79,7 +79,7 @@ namespace QuickControls
 			InitializeComponent();
 			InitializeLogger();
 			instance = this;
-			deviceGetter = new BluetoohtDeviceGetter(deviceIds);
+			deviceGetter = new BluetoothDeviceGetter(deviceIds);
 			deviceIds.CollectionChanged += DeviceIds_CollectionChanged;
 			AppService.ManagerCommunicator.SharedInstance.ThemePreferenceChanged += ThemePreferenceChanged;
 			AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
@@ -144,7 +144,7 @@ namespace QuickControls
 			instance.pairedDeviceCount = btInfoCollection.Count();
 			// The handler is attached before the connected devices are added below, so their
 			// started events are counted.
-			PairedDeviceConnectionStatusWatcher.paireDeviceStartedEvent += CheckAllBTPairedStarted;
+			PairedDeviceConnectionStatusWatcher.pairedDeviceStartedEvent += CheckAllBTPairedStarted;
 			if (btInfoCollection.Count != 0)
 			{
 				foreach (DeviceInformation device in btInfoCollection)

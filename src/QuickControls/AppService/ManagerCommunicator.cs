@@ -43,14 +43,14 @@ namespace QuickControls.AppService
         /// </summary>
         static ManagerCommunicator()
         {
-            pairedDeviceIdReceiver = new ManagerCommunicator();
+            sharedInstance = new ManagerCommunicator();
         }
 
         public static ManagerCommunicator SharedInstance
         {
             get
             {
-                return pairedDeviceIdReceiver;
+                return sharedInstance;
             }
         }
 
@@ -59,7 +59,7 @@ namespace QuickControls.AppService
         public Dictionary<string, string> containerAndIdDict = new Dictionary<string, string>();
         public ConcurrentDictionary<string, List<string>> nameAndIdDict = new ConcurrentDictionary<string, List<string>>();
 
-        private static readonly ManagerCommunicator pairedDeviceIdReceiver;
+        private static readonly ManagerCommunicator sharedInstance;
 
         /// <summary>
         /// The key is the Bluetooth device address, the same string that DEVICE_BLUETOOTH_ADDRESS

@@ -35,7 +35,7 @@ namespace QuickControls.Connection
         /// </summary>
         internal bool isConnectedThroughManager = false;
         private string deviceId;
-        public static event EventHandler paireDeviceStartedEvent;
+        public static event EventHandler pairedDeviceStartedEvent;
         internal BudsCommunicationManager communicationManager;
         private GBSPPManager sppManager;
 
@@ -69,7 +69,7 @@ namespace QuickControls.Connection
             this.extendedStatusUpdateManager.deviceId = deviceId;
             this.statusUpdateManager = new StatusUpdateManager(this.controlPage, this.sppManager);
             this.extendedStatusUpdateManager.dataParsingFinished = this;
-            this.extendedStatusUpdateManager.commMangaer = this.communicationManager;
+            this.extendedStatusUpdateManager.commManager = this.communicationManager;
             this.controlPage.noiseControlMessageSender = new NoiseControlsManager(this.controlPage, this.sppManager);
             this.controlPage.lightingStateSender = new LightingSyncManager(this.controlPage, this.sppManager);
             this.controlPage.touchControlsStatusSender = new LockTouchPadManager(this.controlPage, this.sppManager);
@@ -163,7 +163,7 @@ namespace QuickControls.Connection
             } catch (Exception e) {
                 log.Error(e.Message != null ? e.Message : "");
             }
-            PairedDeviceConnectionStatusWatcher.paireDeviceStartedEvent?.Invoke(this, null);
+            PairedDeviceConnectionStatusWatcher.pairedDeviceStartedEvent?.Invoke(this, null);
         }
 
         /// <summary>

@@ -33,7 +33,7 @@ namespace QuickControls.Features.ExtendedStatus
         internal IDataParsingFinished dataParsingFinished;
         private GBSPPManager sppManager;
         internal ExtendedStatusUpdateEntity extendedStatus;
-        public BudsCommunicationManager commMangaer = null;
+        public BudsCommunicationManager commManager = null;
         /// <summary>
         /// Must be set before messages arrive. Otherwise the device is stored and reported under an
         /// empty id.
@@ -83,9 +83,9 @@ namespace QuickControls.Features.ExtendedStatus
                 // ignored devices.
                 DeviceConnectionProcessCompletedEvent?.Invoke(null, deviceId);
                 LazyAnotarLogger.Value.ForContext(propertyName: "MethodName", value: "Void ExtendedStatusUpdateManager_messageReceived(GBSPPMessage)", destructureObjects: false).ForContext(propertyName: "LineNumber", value: 51, destructureObjects: false).Debug("Adding " + deviceId + " to ignore list");
-                if (commMangaer != null)
+                if (commManager != null)
                 {
-                    commMangaer.DisconnectSocket();
+                    commManager.DisconnectSocket();
                 }
                 return;
             }

@@ -15,16 +15,16 @@ namespace QuickControls.Connection
     /// device-id list in step with watcher events. Methods may run on whatever thread raises the
     /// event.
     /// </summary>
-    internal class BluetoohtDeviceGetter
+    internal class BluetoothDeviceGetter
     {
         private ObservableCollection<string> _devices;
 
-        public BluetoohtDeviceGetter(ObservableCollection<string> devices)
+        public BluetoothDeviceGetter(ObservableCollection<string> devices)
         {
             _devices = devices;
         }
 
-        static Lazy<ILogger> LazyAnotarLogger = new Lazy<ILogger>(Log.ForContext<BluetoohtDeviceGetter>, LazyThreadSafetyMode.PublicationOnly);
+        static Lazy<ILogger> LazyAnotarLogger = new Lazy<ILogger>(Log.ForContext<BluetoothDeviceGetter>, LazyThreadSafetyMode.PublicationOnly);
 
         /// <summary>
         /// async void: callers cannot await this or catch its exceptions, so a failure in

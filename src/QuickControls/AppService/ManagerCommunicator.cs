@@ -106,11 +106,9 @@ namespace QuickControls.AppService
                         break;
                     }
                     await Task.Delay(1000);
-                    string format = "Reconnection attempt";
-                    object[] arguments = { };
                     if (LazyAnotarLogger.Value.IsEnabled(Serilog.Events.LogEventLevel.Debug))
                     {
-                        LazyAnotarLogger.Value.ForContext("MethodName", "Void ReOpenConnection()").ForContext("LineNumber", 63).Debug(format, arguments);
+                        LazyAnotarLogger.Value.ForContext("MethodName", "Void ReOpenConnection()").ForContext("LineNumber", 63).Debug("Reconnection attempt");
                     }
                 }
             }).ConfigureAwait(false);
@@ -150,11 +148,9 @@ namespace QuickControls.AppService
             }
             catch (Exception ex)
             {
-                string format = "AppServiceResponse " + ex.Message;
-                object[] arguments = { };
                 if (LazyAnotarLogger.Value.IsEnabled(Serilog.Events.LogEventLevel.Error))
                 {
-                    LazyAnotarLogger.Value.ForContext("MethodName", "Task<Boolean> ShouldConnectToDevice(String)").ForContext("LineNumber", 88).Error(format, arguments);
+                    LazyAnotarLogger.Value.ForContext("MethodName", "Task<Boolean> ShouldConnectToDevice(String)").ForContext("LineNumber", 88).Error("AppServiceResponse " + ex.Message);
                 }
                 // A failed send answers false, unlike a failed open above, which answers true.
                 return false;
@@ -240,24 +236,22 @@ namespace QuickControls.AppService
         {
             if (this.connStatus != AppServiceConnectionStatus.Success)
             {
-                string format = string.Format("Conn status is {0}", (object)this.connStatus);
-                object[] arguments = { };
                 if (LazyAnotarLogger.Value.IsEnabled(Serilog.Events.LogEventLevel.Error))
                 {
-                    LazyAnotarLogger.Value.ForContext("MethodName", "Task<Object> SendMessage(String)").ForContext("LineNumber", 141).Error(format, arguments);
+                    LazyAnotarLogger.Value.ForContext("MethodName", "Task<Object> SendMessage(String)").ForContext("LineNumber", 141).Error(string.Format("Conn status is {0}", this.connStatus));
                 }
-                return (object)null;
+                return null;
             }
-            ValueSet valueSet = new ValueSet() { { "COMMAND", (object)request } };
+            ValueSet valueSet = new ValueSet() { { "COMMAND", request } };
             try
             {
-                return (object)await this.appServiceConnection?.SendMessageAsync(valueSet);
+                return await this.appServiceConnection?.SendMessageAsync(valueSet);
             }
             catch (Exception ex)
             {
                 // The connection can close or be dropped after the status check.
                 LazyAnotarLogger.Value.Error(ex.Message);
-                return (object)null;
+                return null;
             }
         }
 
@@ -287,33 +281,29 @@ namespace QuickControls.AppService
                 object command;
                 if (serviceResponse.TryGetValue("COMMAND", out command) && command is string)
                 {
-                    string format = "Message received: " + command;
-                    object[] arguments = { };
                     if (LazyAnotarLogger.Value.IsEnabled(Serilog.Events.LogEventLevel.Debug))
                     {
-                        LazyAnotarLogger.Value.ForContext("MethodName", "Void AppServiceConnection_RequestReceived(AppServiceConnection, AppServiceRequestReceivedEventArgs)").ForContext("LineNumber", 171).Debug(format, arguments);
+                        LazyAnotarLogger.Value.ForContext("MethodName", "Void AppServiceConnection_RequestReceived(AppServiceConnection, AppServiceRequestReceivedEventArgs)").ForContext("LineNumber", 171).Debug("Message received: " + command);
                     }
                     // Watcher methods are mostly called through App.instance.Dispatcher.Invoke, so
                     // they run on the UI thread that created the watchers.
                     switch (command as string)
                     {
                         case "SPP_MESSAGE":
-                            if (serviceResponse.TryGetValue("MESSAGE", out var SPP))
+                            if (serviceResponse.TryGetValue("MESSAGE", out var sppValue))
                             {
-                                string sppMessage = SPP as string;
+                                string sppMessage = sppValue as string;
 
                                 if (sppMessage != null)
                                 {
                                     if (!string.IsNullOrEmpty(bluetoothDeviceId))
                                     {
-                                        GBSPPMessage sppMessageEntity = Newtonsoft.Json.JsonConvert.DeserializeObject<GBSPPMessage>(sppMessage.ToString());
+                                        GBSPPMessage sppMessageEntity = Newtonsoft.Json.JsonConvert.DeserializeObject<GBSPPMessage>(sppMessage);
 
-                                        string s = bluetoothDeviceId + " " + sppMessageEntity.id.ToString("X2") + "-" + BitConverter.ToString(sppMessageEntity.payload);
-                                        object[] objArray3 = Array.Empty<object>();
-                                        string messageTemplate3 = s;
+                                        string received = bluetoothDeviceId + " " + sppMessageEntity.id.ToString("X2") + "-" + BitConverter.ToString(sppMessageEntity.payload);
                                         if (LazyAnotarLogger.Value.IsEnabled(Serilog.Events.LogEventLevel.Debug))
                                         {
-                                            LazyAnotarLogger.Value.ForContext("MethodName", "Void AppServiceConnection_RequestReceived(AppServiceConnection, AppServiceRequestReceivedEventArgs)").ForContext("LineNumber", 197).Debug(messageTemplate3, objArray3);
+                                            LazyAnotarLogger.Value.ForContext("MethodName", "Void AppServiceConnection_RequestReceived(AppServiceConnection, AppServiceRequestReceivedEventArgs)").ForContext("LineNumber", 197).Debug(received);
                                         }
 
                                         // A message can arrive for a device that has no manager
@@ -321,12 +311,9 @@ namespace QuickControls.AppService
                                         // the message is handed on.
                                         if (!sppManagerDict.ContainsKey(bluetoothDeviceId))
                                         {
-                                            string s1 = "sppManagerDict did not find deviceConnectionWatcher key";
-                                            object[] objArray4 = Array.Empty<object>();
-                                            string messageTemplate4 = s1;
                                             if (LazyAnotarLogger.Value.IsEnabled(Serilog.Events.LogEventLevel.Debug))
                                             {
-                                                LazyAnotarLogger.Value.ForContext("MethodName", "Void AppServiceConnection_RequestReceived(AppServiceConnection, AppServiceRequestReceivedEventArgs)").ForContext("LineNumber", 200).Debug(messageTemplate4, objArray4);
+                                                LazyAnotarLogger.Value.ForContext("MethodName", "Void AppServiceConnection_RequestReceived(AppServiceConnection, AppServiceRequestReceivedEventArgs)").ForContext("LineNumber", 200).Debug("sppManagerDict did not find deviceConnectionWatcher key");
                                             }
                                             App.instance.Dispatcher.Invoke(() =>
                                             {
@@ -335,12 +322,9 @@ namespace QuickControls.AppService
                                                 // message is not delivered here.
                                                 if (deviceConnectionWatchers.TryAdd(bluetoothDeviceId, new PairedDeviceConnectionStatusWatcher(bluetoothDeviceId)))
                                                 {
-                                                    string s2 = "Successfully added bluetooth deviceID: " + bluetoothDeviceId + " in deviceConnectionWatchers";
-                                                    object[] objArray5 = Array.Empty<object>();
-                                                    string messageTemplate5 = s2;
                                                     if (LazyAnotarLogger.Value.IsEnabled(Serilog.Events.LogEventLevel.Debug))
                                                     {
-                                                        LazyAnotarLogger.Value.ForContext("MethodName", "Void AppServiceConnection_RequestReceived(AppServiceConnection, AppServiceRequestReceivedEventArgs)").ForContext("LineNumber", 206).Debug(messageTemplate5, objArray5);
+                                                        LazyAnotarLogger.Value.ForContext("MethodName", "Void AppServiceConnection_RequestReceived(AppServiceConnection, AppServiceRequestReceivedEventArgs)").ForContext("LineNumber", 206).Debug("Successfully added bluetooth deviceID: " + bluetoothDeviceId + " in deviceConnectionWatchers");
                                                     }
                                                     // The new watcher is started and then told to
                                                     // release the connection, so it does not hold the
@@ -369,11 +353,9 @@ namespace QuickControls.AppService
                             {
                                 if (!string.IsNullOrEmpty(bluetoothDeviceId))
                                 {
-                                    string format2 = "deviceToConnect: " + bluetoothDeviceId;
-                                    object[] objArray2 = Array.Empty<object>();
                                     if (LazyAnotarLogger.Value.IsEnabled(Serilog.Events.LogEventLevel.Debug))
                                     {
-                                        LazyAnotarLogger.Value.ForContext("MethodName", "Void AppServiceConnection_RequestReceived(AppServiceConnection, AppServiceRequestReceivedEventArgs)").ForContext("LineNumber", 224).Debug(format2, objArray2);
+                                        LazyAnotarLogger.Value.ForContext("MethodName", "Void AppServiceConnection_RequestReceived(AppServiceConnection, AppServiceRequestReceivedEventArgs)").ForContext("LineNumber", 224).Debug("deviceToConnect: " + bluetoothDeviceId);
                                     }
                                     // An explicit connect request lifts the earlier release, so
                                     // ShouldConnectToDevice stops refusing this address.
@@ -390,11 +372,9 @@ namespace QuickControls.AppService
                                     }
                                     else
                                     {
-                                        string format3 = "deviceConnectionWatchers does not have " + bluetoothDeviceId;
-                                        object[] objArray3 = Array.Empty<object>();
                                         if (LazyAnotarLogger.Value.IsEnabled(Serilog.Events.LogEventLevel.Error))
                                         {
-                                            LazyAnotarLogger.Value.ForContext("MethodName", "Void AppServiceConnection_RequestReceived(AppServiceConnection, AppServiceRequestReceivedEventArgs)").ForContext("LineNumber", 236).Error(format3, objArray3);
+                                            LazyAnotarLogger.Value.ForContext("MethodName", "Void AppServiceConnection_RequestReceived(AppServiceConnection, AppServiceRequestReceivedEventArgs)").ForContext("LineNumber", 236).Error("deviceConnectionWatchers does not have " + bluetoothDeviceId);
                                         }
                                     }
                                 }
@@ -407,11 +387,9 @@ namespace QuickControls.AppService
                                 // An unknown address ends this case without a response.
                                 if (!deviceConnectionWatchers.ContainsKey(bluetoothDeviceId))
                                 {
-                                    string format3 = "deviceConnectionWatchers does not have " + bluetoothDeviceId;
-                                    object[] objArray3 = Array.Empty<object>();
                                     if (LazyAnotarLogger.Value.IsEnabled(Serilog.Events.LogEventLevel.Error))
                                     {
-                                        LazyAnotarLogger.Value.ForContext("MethodName", "Void AppServiceConnection_RequestReceived(AppServiceConnection, AppServiceRequestReceivedEventArgs)").ForContext("LineNumber", 244).Error(format3, objArray3);
+                                        LazyAnotarLogger.Value.ForContext("MethodName", "Void AppServiceConnection_RequestReceived(AppServiceConnection, AppServiceRequestReceivedEventArgs)").ForContext("LineNumber", 244).Error("deviceConnectionWatchers does not have " + bluetoothDeviceId);
                                     }
                                     break;
                                 }
@@ -423,11 +401,9 @@ namespace QuickControls.AppService
                                     byte[] _touchControlStates = touchControl as byte[];
                                     if (_touchControlStates != null)
                                     {
-                                        string format3 = string.Format("deviceID: {0}, touchControlState {1}", bluetoothDeviceId, _touchControlStates);
-                                        object[] objArray3 = Array.Empty<object>();
                                         if (LazyAnotarLogger.Value.IsEnabled(Serilog.Events.LogEventLevel.Debug))
                                         {
-                                            LazyAnotarLogger.Value.ForContext("MethodName", "Void AppServiceConnection_RequestReceived(AppServiceConnection, AppServiceRequestReceivedEventArgs)").ForContext("LineNumber", 249).Debug(format3, objArray3);
+                                            LazyAnotarLogger.Value.ForContext("MethodName", "Void AppServiceConnection_RequestReceived(AppServiceConnection, AppServiceRequestReceivedEventArgs)").ForContext("LineNumber", 249).Debug(string.Format("deviceID: {0}, touchControlState {1}", bluetoothDeviceId, _touchControlStates));
                                         }
                                         App.instance.Dispatcher.Invoke(() =>
                                         {
@@ -442,11 +418,9 @@ namespace QuickControls.AppService
                                 // skips the update but still gets an empty response.
                                 if (serviceResponse.TryGetValue("NOISE_CONTROLS_CHANGED", out var noiseControl) && noiseControl is byte _noiseControlState)
                                 {
-                                    string format3 = string.Format("deviceID: {0}, noiseControlState {1}", bluetoothDeviceId, _noiseControlState);
-                                    object[] objArray3 = Array.Empty<object>();
                                     if (LazyAnotarLogger.Value.IsEnabled(Serilog.Events.LogEventLevel.Debug))
                                     {
-                                        LazyAnotarLogger.Value.ForContext("MethodName", "Void AppServiceConnection_RequestReceived(AppServiceConnection, AppServiceRequestReceivedEventArgs)").ForContext("LineNumber", 254).Debug(format3, objArray3);
+                                        LazyAnotarLogger.Value.ForContext("MethodName", "Void AppServiceConnection_RequestReceived(AppServiceConnection, AppServiceRequestReceivedEventArgs)").ForContext("LineNumber", 254).Debug(string.Format("deviceID: {0}, noiseControlState {1}", bluetoothDeviceId, _noiseControlState));
                                     }
                                     App.instance.Dispatcher.Invoke(() =>
                                     {
@@ -464,51 +438,43 @@ namespace QuickControls.AppService
                                 // the deferral.
                                 if (string.IsNullOrEmpty(bluetoothDeviceId))
                                 {
-                                    string format3 = "DEVICE_BLUETOOTH_ADDRESS is not received or not string";
-                                    object[] objArray3 = Array.Empty<object>();
                                     if (LazyAnotarLogger.Value.IsEnabled(Serilog.Events.LogEventLevel.Error))
                                     {
-                                        LazyAnotarLogger.Value.ForContext("MethodName", "Void AppServiceConnection_RequestReceived(AppServiceConnection, AppServiceRequestReceivedEventArgs)").ForContext("LineNumber", 262).Error(format3, objArray3);
+                                        LazyAnotarLogger.Value.ForContext("MethodName", "Void AppServiceConnection_RequestReceived(AppServiceConnection, AppServiceRequestReceivedEventArgs)").ForContext("LineNumber", 262).Error("DEVICE_BLUETOOTH_ADDRESS is not received or not string");
                                     }
                                     break;
                                 }
                                 if (!deviceConnectionWatchers.ContainsKey(bluetoothDeviceId))
                                 {
-                                    string format3 = "deviceConnectionWatchers does not have " + bluetoothDeviceId;
-                                    object[] objArray3 = Array.Empty<object>();
                                     if (LazyAnotarLogger.Value.IsEnabled(Serilog.Events.LogEventLevel.Error))
                                     {
-                                        LazyAnotarLogger.Value.ForContext("MethodName", "Void AppServiceConnection_RequestReceived(AppServiceConnection, AppServiceRequestReceivedEventArgs)").ForContext("LineNumber", 267).Error(format3, objArray3);
+                                        LazyAnotarLogger.Value.ForContext("MethodName", "Void AppServiceConnection_RequestReceived(AppServiceConnection, AppServiceRequestReceivedEventArgs)").ForContext("LineNumber", 267).Error("deviceConnectionWatchers does not have " + bluetoothDeviceId);
                                     }
                                     break;
                                 }
 
                                 object singleBudNc;
-                                bool s;
+                                bool singleBudNcState;
                                 if (serviceResponse.TryGetValue("STATE", out singleBudNc) && singleBudNc is bool)
                                 {
-                                    s = (bool)singleBudNc;
+                                    singleBudNcState = (bool)singleBudNc;
                                 }
                                 else
                                 {
-                                    string format3 = "STATE is not received or not bool";
-                                    object[] objArray3 = Array.Empty<object>();
                                     if (LazyAnotarLogger.Value.IsEnabled(Serilog.Events.LogEventLevel.Error))
                                     {
-                                        LazyAnotarLogger.Value.ForContext("MethodName", "Void AppServiceConnection_RequestReceived(AppServiceConnection, AppServiceRequestReceivedEventArgs)").ForContext("LineNumber", 272).Error(format3, objArray3);
+                                        LazyAnotarLogger.Value.ForContext("MethodName", "Void AppServiceConnection_RequestReceived(AppServiceConnection, AppServiceRequestReceivedEventArgs)").ForContext("LineNumber", 272).Error("STATE is not received or not bool");
                                     }
                                     break;
                                 }
 
-                                string format4 = string.Format("deviceID: {0}, singleBudNcState: {1}", bluetoothDeviceId, s);
-                                object[] objArray4 = Array.Empty<object>();
                                 if (LazyAnotarLogger.Value.IsEnabled(Serilog.Events.LogEventLevel.Debug))
                                 {
-                                    LazyAnotarLogger.Value.ForContext("MethodName", "Void AppServiceConnection_RequestReceived(AppServiceConnection, AppServiceRequestReceivedEventArgs)").ForContext("LineNumber", 276).Debug(format4, objArray4);
+                                    LazyAnotarLogger.Value.ForContext("MethodName", "Void AppServiceConnection_RequestReceived(AppServiceConnection, AppServiceRequestReceivedEventArgs)").ForContext("LineNumber", 276).Debug(string.Format("deviceID: {0}, singleBudNcState: {1}", bluetoothDeviceId, singleBudNcState));
                                 }
                                 // Unlike the other watcher updates, this call runs on the thread
                                 // handling the request, not through the dispatcher.
-                                deviceConnectionWatchers[bluetoothDeviceId].UpdateSingleBudNcState(s);
+                                deviceConnectionWatchers[bluetoothDeviceId].UpdateSingleBudNcState(singleBudNcState);
                                 await args.Request.SendResponseAsync(null);
                                 break;
                             }
@@ -525,13 +491,11 @@ namespace QuickControls.AppService
                                 // DEVICE_WATCHER_TYPE selects the receiver. "BT" goes to the
                                 // classic Bluetooth device getter, and every other string goes to
                                 // the LE connection watcher.
-                                if (!(serviceResponse.TryGetValue("DEVICE_WATCHER_TYPE", out object type) && type as string is string watcherType))
+                                if (!(serviceResponse.TryGetValue("DEVICE_WATCHER_TYPE", out object type) && type is string watcherType))
                                 {
-                                    string format3 = "Type of Watcher not found";
-                                    object[] objArray3 = Array.Empty<object>();
                                     if (LazyAnotarLogger.Value.IsEnabled(Serilog.Events.LogEventLevel.Error))
                                     {
-                                        LazyAnotarLogger.Value.ForContext("MethodName", "Void AppServiceConnection_RequestReceived(AppServiceConnection, AppServiceRequestReceivedEventArgs)").ForContext("LineNumber", 322).Error(format3, objArray3);
+                                        LazyAnotarLogger.Value.ForContext("MethodName", "Void AppServiceConnection_RequestReceived(AppServiceConnection, AppServiceRequestReceivedEventArgs)").ForContext("LineNumber", 322).Error("Type of Watcher not found");
                                     }
                                     break;
                                 }
@@ -542,7 +506,7 @@ namespace QuickControls.AppService
                                 {
                                     break;
                                 }
-                                if (!(value as string is string kindJson))
+                                if (!(value is string kindJson))
                                 {
                                     break;
                                 }
@@ -564,31 +528,25 @@ namespace QuickControls.AppService
                             {
                                 if (string.IsNullOrEmpty(bluetoothDeviceId))
                                 {
-                                    string format3 = "DEVICE_BLUETOOTH_ADDRESS is not received or not string";
-                                    object[] objArray3 = Array.Empty<object>();
                                     if (LazyAnotarLogger.Value.IsEnabled(Serilog.Events.LogEventLevel.Error))
                                     {
-                                        LazyAnotarLogger.Value.ForContext("MethodName", "Void AppServiceConnection_RequestReceived(AppServiceConnection, AppServiceRequestReceivedEventArgs)").ForContext("LineNumber", 287).Error(format3, objArray3);
+                                        LazyAnotarLogger.Value.ForContext("MethodName", "Void AppServiceConnection_RequestReceived(AppServiceConnection, AppServiceRequestReceivedEventArgs)").ForContext("LineNumber", 287).Error("DEVICE_BLUETOOTH_ADDRESS is not received or not string");
                                     }
                                     break;
                                 }
 
                                 if (!deviceConnectionWatchers.ContainsKey(bluetoothDeviceId))
                                 {
-                                    string format3 = "deviceConnectionWatchers does not have " + bluetoothDeviceId;
-                                    object[] objArray3 = Array.Empty<object>();
                                     if (LazyAnotarLogger.Value.IsEnabled(Serilog.Events.LogEventLevel.Error))
                                     {
-                                        LazyAnotarLogger.Value.ForContext("MethodName", "Void AppServiceConnection_RequestReceived(AppServiceConnection, AppServiceRequestReceivedEventArgs)").ForContext("LineNumber", 292).Error(format3, objArray3);
+                                        LazyAnotarLogger.Value.ForContext("MethodName", "Void AppServiceConnection_RequestReceived(AppServiceConnection, AppServiceRequestReceivedEventArgs)").ForContext("LineNumber", 292).Error("deviceConnectionWatchers does not have " + bluetoothDeviceId);
                                     }
                                     break;
                                 }
 
-                                string format5 = "deviceID to be removed: " + bluetoothDeviceId;
-                                object[] objArray5 = Array.Empty<object>();
                                 if (LazyAnotarLogger.Value.IsEnabled(Serilog.Events.LogEventLevel.Debug))
                                 {
-                                    LazyAnotarLogger.Value.ForContext("MethodName", "Void AppServiceConnection_RequestReceived(AppServiceConnection, AppServiceRequestReceivedEventArgs)").ForContext("LineNumber", 296).Debug(format5, objArray5);
+                                    LazyAnotarLogger.Value.ForContext("MethodName", "Void AppServiceConnection_RequestReceived(AppServiceConnection, AppServiceRequestReceivedEventArgs)").ForContext("LineNumber", 296).Debug("deviceID to be removed: " + bluetoothDeviceId);
                                 }
                                 deviceConnectionWatchers[bluetoothDeviceId].RemoveDeviceFromComputer();
                                 await args.Request.SendResponseAsync(null);
@@ -599,22 +557,18 @@ namespace QuickControls.AppService
                             {
                                 if (string.IsNullOrEmpty(bluetoothDeviceId))
                                 {
-                                    string format3 = "DEVICE_BLUETOOTH_ADDRESS is not received or not string";
-                                    object[] objArray3 = Array.Empty<object>();
                                     if (LazyAnotarLogger.Value.IsEnabled(Serilog.Events.LogEventLevel.Error))
                                     {
-                                        LazyAnotarLogger.Value.ForContext("MethodName", "Void AppServiceConnection_RequestReceived(AppServiceConnection, AppServiceRequestReceivedEventArgs)").ForContext("LineNumber", 303).Error(format3, objArray3);
+                                        LazyAnotarLogger.Value.ForContext("MethodName", "Void AppServiceConnection_RequestReceived(AppServiceConnection, AppServiceRequestReceivedEventArgs)").ForContext("LineNumber", 303).Error("DEVICE_BLUETOOTH_ADDRESS is not received or not string");
                                     }
                                     break;
                                 }
 
                                 if (!deviceConnectionWatchers.ContainsKey(bluetoothDeviceId))
                                 {
-                                    string format3 = "deviceConnectionWatchers does not have " + bluetoothDeviceId;
-                                    object[] objArray3 = Array.Empty<object>();
                                     if (LazyAnotarLogger.Value.IsEnabled(Serilog.Events.LogEventLevel.Error))
                                     {
-                                        LazyAnotarLogger.Value.ForContext("MethodName", "Void AppServiceConnection_RequestReceived(AppServiceConnection, AppServiceRequestReceivedEventArgs)").ForContext("LineNumber", 308).Error(format3, objArray3);
+                                        LazyAnotarLogger.Value.ForContext("MethodName", "Void AppServiceConnection_RequestReceived(AppServiceConnection, AppServiceRequestReceivedEventArgs)").ForContext("LineNumber", 308).Error("deviceConnectionWatchers does not have " + bluetoothDeviceId);
                                     }
                                     break;
                                 }
@@ -649,11 +603,9 @@ namespace QuickControls.AppService
                                     lastDeviceIdManagerAskedToRelease = bluetoothDeviceId;
                                     if (deviceConnectionWatchers.ContainsKey(bluetoothDeviceId))
                                     {
-                                        string format3 = "Need to release " + bluetoothDeviceId;
-                                        object[] objArray3 = Array.Empty<object>();
                                         if (LazyAnotarLogger.Value.IsEnabled(Serilog.Events.LogEventLevel.Error))
                                         {
-                                            LazyAnotarLogger.Value.ForContext("MethodName", "Void AppServiceConnection_RequestReceived(AppServiceConnection, AppServiceRequestReceivedEventArgs)").ForContext("LineNumber", 181).Error(format3, objArray3);
+                                            LazyAnotarLogger.Value.ForContext("MethodName", "Void AppServiceConnection_RequestReceived(AppServiceConnection, AppServiceRequestReceivedEventArgs)").ForContext("LineNumber", 181).Error("Need to release " + bluetoothDeviceId);
                                         }
                                         // The release runs synchronously on the UI thread, so the
                                         // response below is sent only after it returns.
@@ -664,19 +616,15 @@ namespace QuickControls.AppService
                                     }
                                     else
                                     {
-                                        string format3 = "deviceConnectionWatchers does not have " + bluetoothDeviceId;
-                                        object[] objArray3 = Array.Empty<object>();
                                         if (LazyAnotarLogger.Value.IsEnabled(Serilog.Events.LogEventLevel.Error))
                                         {
-                                            LazyAnotarLogger.Value.ForContext("MethodName", "Void AppServiceConnection_RequestReceived(AppServiceConnection, AppServiceRequestReceivedEventArgs)").ForContext("LineNumber", 186).Error(format3, objArray3);
+                                            LazyAnotarLogger.Value.ForContext("MethodName", "Void AppServiceConnection_RequestReceived(AppServiceConnection, AppServiceRequestReceivedEventArgs)").ForContext("LineNumber", 186).Error("deviceConnectionWatchers does not have " + bluetoothDeviceId);
                                         }
                                     }
                                 }
-                                string format6 = "Release Connection Call Completed.";
-                                object[] objArray6 = { };
                                 if (LazyAnotarLogger.Value.IsEnabled(Serilog.Events.LogEventLevel.Debug))
                                 {
-                                    LazyAnotarLogger.Value.ForContext("MethodName", "Void AppServiceConnection_RequestReceived(AppServiceConnection, AppServiceRequestReceivedEventArgs)").ForContext("LineNumber", 189).Debug(format6, objArray6);
+                                    LazyAnotarLogger.Value.ForContext("MethodName", "Void AppServiceConnection_RequestReceived(AppServiceConnection, AppServiceRequestReceivedEventArgs)").ForContext("LineNumber", 189).Debug("Release Connection Call Completed.");
                                 }
                                 await args.Request.SendResponseAsync(null);
                                 break;
@@ -700,11 +648,9 @@ namespace QuickControls.AppService
                     // path, so it does not take the connection.
                     if (serviceResponse.TryGetValue("DEVICE_BLUETOOTH_ADDRESS", out var address) && address is string _deviceId && !deviceConnectionWatchers.ContainsKey(_deviceId))
                     {
-                        string format7 = string.Format("Adding {0} to watchlist", address);
-                        object[] objArray7 = Array.Empty<object>();
                         if (LazyAnotarLogger.Value.IsEnabled(Serilog.Events.LogEventLevel.Debug))
                         {
-                            LazyAnotarLogger.Value.ForContext("MethodName", "Void AppServiceConnection_RequestReceived(AppServiceConnection, AppServiceRequestReceivedEventArgs)").ForContext("LineNumber", 344).Debug(format7, objArray7);
+                            LazyAnotarLogger.Value.ForContext("MethodName", "Void AppServiceConnection_RequestReceived(AppServiceConnection, AppServiceRequestReceivedEventArgs)").ForContext("LineNumber", 344).Debug(string.Format("Adding {0} to watchlist", address));
                         }
                         App.instance.Dispatcher.Invoke(() =>
                         {
@@ -712,11 +658,9 @@ namespace QuickControls.AppService
                             {
                                 // This logs bluetoothDeviceId, the value read at the start of the
                                 // handler, while the watcher is keyed by _deviceId.
-                                string format8 = "Successfully added bluetooth deviceID: " + bluetoothDeviceId + " in deviceConnectionWatchers";
-                                object[] objArray8 = Array.Empty<object>();
                                 if (LazyAnotarLogger.Value.IsEnabled(Serilog.Events.LogEventLevel.Debug))
                                 {
-                                    LazyAnotarLogger.Value.ForContext("MethodName", "Void AppServiceConnection_RequestReceived(AppServiceConnection, AppServiceRequestReceivedEventArgs)").ForContext("LineNumber", 350).Debug(format8, objArray8);
+                                    LazyAnotarLogger.Value.ForContext("MethodName", "Void AppServiceConnection_RequestReceived(AppServiceConnection, AppServiceRequestReceivedEventArgs)").ForContext("LineNumber", 350).Debug("Successfully added bluetooth deviceID: " + bluetoothDeviceId + " in deviceConnectionWatchers");
                                 }
                                 deviceConnectionWatchers[_deviceId].Start();
                                 deviceConnectionWatchers[_deviceId].ReleaseConnection(true);
@@ -728,11 +672,9 @@ namespace QuickControls.AppService
             }
             catch (Exception ex)
             {
-                string format = ex.Message;
-                object[] arguments = { };
                 if (LazyAnotarLogger.Value.IsEnabled(Serilog.Events.LogEventLevel.Error))
                 {
-                    LazyAnotarLogger.Value.ForContext("MethodName", "Void AppServiceConnection_RequestReceived(AppServiceConnection, AppServiceRequestReceivedEventArgs)").ForContext("LineNumber", 362).Error(format, arguments);
+                    LazyAnotarLogger.Value.ForContext("MethodName", "Void AppServiceConnection_RequestReceived(AppServiceConnection, AppServiceRequestReceivedEventArgs)").ForContext("LineNumber", 362).Error(ex.Message);
                 }
                 // Any exception thrown while handling the request is logged and answered with an
                 // empty response, so the caller is not left waiting on an error.
@@ -752,11 +694,9 @@ namespace QuickControls.AppService
         {
             if (this.connStatus != AppServiceConnectionStatus.Success)
             {
-                string format = string.Format("Conn status is {0}", (object)this.connStatus);
-                object[] arguments = { };
                 if (LazyAnotarLogger.Value.IsEnabled(Serilog.Events.LogEventLevel.Error))
                 {
-                    LazyAnotarLogger.Value.ForContext("MethodName", "Void SendMessage(GBSPPMessage)").ForContext("LineNumber", 375).Error(format, arguments);
+                    LazyAnotarLogger.Value.ForContext("MethodName", "Void SendMessage(GBSPPMessage)").ForContext("LineNumber", 375).Error(string.Format("Conn status is {0}", this.connStatus));
                 }
             }
             else
@@ -765,11 +705,11 @@ namespace QuickControls.AppService
         {
           {
             "COMMAND",
-            (object) "SPP_MESSAGE"
+            "SPP_MESSAGE"
           },
           {
             "MESSAGE",
-            (object) Newtonsoft.Json.JsonConvert.SerializeObject((object) message)
+            Newtonsoft.Json.JsonConvert.SerializeObject(message)
           }
         };
                 appServiceConnection?.SendMessageAsync(valueSet);
@@ -785,11 +725,9 @@ namespace QuickControls.AppService
         {
             if (this.connStatus != AppServiceConnectionStatus.Success)
             {
-                string format = string.Format("Conn status is {0}", (object)this.connStatus);
-                object[] arguments = { };
                 if (LazyAnotarLogger.Value.IsEnabled(Serilog.Events.LogEventLevel.Error))
                 {
-                    LazyAnotarLogger.Value.ForContext("MethodName", "Void SendNoiseControlUIUpdateMessage(Byte, String)").ForContext("LineNumber", 391).Error(format, arguments);
+                    LazyAnotarLogger.Value.ForContext("MethodName", "Void SendNoiseControlUIUpdateMessage(Byte, String)").ForContext("LineNumber", 391).Error(string.Format("Conn status is {0}", this.connStatus));
                 }
             }
             else
@@ -798,11 +736,11 @@ namespace QuickControls.AppService
         {
           {
             "COMMAND",
-            (object) "UI_UPDATE"
+            "UI_UPDATE"
           },
           {
             "DEVICE_BLUETOOTH_ADDRESS",
-            (object) deviceId
+            deviceId
           },
           {
             "NOISE_CONTROLS_CHANGED",
@@ -829,11 +767,9 @@ namespace QuickControls.AppService
         {
             if (connStatus != AppServiceConnectionStatus.Success)
             {
-                string format = string.Format("Conn status is {0}", (object)this.connStatus);
-                object[] arguments = { };
                 if (LazyAnotarLogger.Value.IsEnabled(Serilog.Events.LogEventLevel.Error))
                 {
-                    LazyAnotarLogger.Value.ForContext("MethodName", "Void SendModernStandbyUpdate(PowerBroadcastType)").ForContext("LineNumber", 407).Error(format, arguments);
+                    LazyAnotarLogger.Value.ForContext("MethodName", "Void SendModernStandbyUpdate(PowerBroadcastType)").ForContext("LineNumber", 407).Error(string.Format("Conn status is {0}", this.connStatus));
                 }
             }
             else
@@ -842,7 +778,7 @@ namespace QuickControls.AppService
         {
           {
             "COMMAND",
-            (object) "MODERN_STANDBY_UPDATE"
+            "MODERN_STANDBY_UPDATE"
           },
           {
             "UPDATE",
@@ -868,11 +804,9 @@ namespace QuickControls.AppService
         {
             if (connStatus != AppServiceConnectionStatus.Success)
             {
-                string format = string.Format("Conn status is {0}", (object)this.connStatus);
-                object[] arguments = { };
                 if (LazyAnotarLogger.Value.IsEnabled(Serilog.Events.LogEventLevel.Error))
                 {
-                    LazyAnotarLogger.Value.ForContext("MethodName", "Void SendSettingsConnectedBudsListCompleted()").ForContext("LineNumber", 421).Error(format, arguments);
+                    LazyAnotarLogger.Value.ForContext("MethodName", "Void SendSettingsConnectedBudsListCompleted()").ForContext("LineNumber", 421).Error(string.Format("Conn status is {0}", this.connStatus));
                 }
             }
             else
@@ -881,7 +815,7 @@ namespace QuickControls.AppService
         {
           {
             "COMMAND",
-            (object)"SETTINGS_CONNECTED_BUDS_LIST_COMPLETED"
+            "SETTINGS_CONNECTED_BUDS_LIST_COMPLETED"
           }
         };
                 try
@@ -910,11 +844,9 @@ namespace QuickControls.AppService
             }
             catch (Exception ex)
             {
-                string format = ex.Message;
-                object[] arguments = { };
                 if (LazyAnotarLogger.Value.IsEnabled(Serilog.Events.LogEventLevel.Error))
                 {
-                    LazyAnotarLogger.Value.ForContext("MethodName", "Package GetApp()").ForContext("LineNumber", 443).Error(format, arguments);
+                    LazyAnotarLogger.Value.ForContext("MethodName", "Package GetApp()").ForContext("LineNumber", 443).Error(ex.Message);
                 }
             }
             return package;

@@ -42,7 +42,7 @@ namespace QuickControls.Connection.Communication
             
             // Messages with id 97 get a fixed, prebuilt frame sent straight back before listeners
             // are told; it skips BuildData, so it takes no sequence number.
-            if (message.id == 97)   // 0x61
+            if (message.id == (byte)SPPMessageParser.SPPMessage.GBSPPMessage.GBSPPMessageId.EXTENDED_STATUS)   // 0x61
             {
                 frameSender?.SendMessage(new byte[8] { 253, 4, 16, 97, 0, 27, 56, 221 });   // FD 04 10 61 00 1B 38 DD
             }

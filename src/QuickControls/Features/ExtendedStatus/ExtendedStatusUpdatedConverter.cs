@@ -64,7 +64,7 @@ namespace QuickControls.Features.ExtendedStatus
             {
                 // On types with gesture flags bit 7 alone is the lock flag. For example, 0x8C
                 // gives locked, with the double- and single-tap flags set.
-                this.entity.touchControls.touchControlState = (TouchControlType)((message.payload[TOUCHPAD_LOCK_STATUS_INDEX] & 0x80) == 0x80 ? (1) : (0));
+                this.entity.touchControls.touchControlState = (message.payload[TOUCHPAD_LOCK_STATUS_INDEX] & 0x80) == 0x80 ? TouchControlType.On : TouchControlType.Off;
             }
             else
             {

@@ -209,7 +209,6 @@ namespace QuickControls.Connection
                             containerIdDict.Add(deviceInfo.Id, containerIdI);
                         }
                         LazyAnotarLogger.Value.Debug("QC LE watcher added: " + bluetooth.DeviceId + ", " + bluetooth.Name);
-                        BluetoothLEDevice deviceI = bluetooth;
                         // Each Added event subscribes on a new BluetoothLEDevice object. The event
                         // is raised per object, so the object from an earlier Added for this id is
                         // unsubscribed and released, leaving one handler per device.
@@ -218,8 +217,8 @@ namespace QuickControls.Connection
                             earlier.ConnectionStatusChanged -= Device_ConnectionStatusChanged;
                             earlier.Dispose();
                         }
-                        subscribedDevices[deviceInfo.Id] = deviceI;
-                        deviceI.ConnectionStatusChanged += Device_ConnectionStatusChanged;
+                        subscribedDevices[deviceInfo.Id] = bluetooth;
+                        bluetooth.ConnectionStatusChanged += Device_ConnectionStatusChanged;
                         // The event fires only on a change, so an already connected device is
                         // reported once by hand. A device that starts out disconnected is not
                         // reported.

@@ -356,8 +356,7 @@ namespace QuickControls.Connection.Communication
         {
             if (this.dataWriter == null)
             {
-                string message = "Data writer is null";
-                LazyAnotarLogger.Value.Error(message);
+                LazyAnotarLogger.Value.Error("Data writer is null");
                 return;
             }
 
@@ -365,8 +364,7 @@ namespace QuickControls.Connection.Communication
             {
                 if (this.dataWriter == null)
                 {
-                    string message = "Data writer is null";
-                    LazyAnotarLogger.Value.Error(message);
+                    LazyAnotarLogger.Value.Error("Data writer is null");
                     return;
                 }
                 this.dataWriter.WriteBytes(data);

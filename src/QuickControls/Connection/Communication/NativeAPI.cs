@@ -50,7 +50,7 @@ namespace QuickControls.Connection.Communication
         public static bool DisconnectBTNative(long addr)
         {
             // "[+]" and "[-]" mark entry and exit of the method in the debug log.
-            LazyAnotarLogger.Value.Debug("[+]", Array.Empty<object>());
+            LazyAnotarLogger.Value.Debug("[+]");
             // Stays false when no radio is found, every radio refuses, or an exception is thrown.
             bool flag = false;
             try
@@ -95,14 +95,14 @@ namespace QuickControls.Connection.Communication
                 // Dispose
                 BluetoothFindRadioClose(hFind);
 
-                LazyAnotarLogger.Value.Debug(string.Format("result: {0}", flag), Array.Empty<object>());
+                LazyAnotarLogger.Value.Debug(string.Format("result: {0}", flag));
             }
             catch (Exception ex)
             {
                 // Errors are only logged; the caller sees just the false result.
-                LazyAnotarLogger.Value.Error(ex.Message, Array.Empty<object>());
+                LazyAnotarLogger.Value.Error(ex.Message);
             }
-            LazyAnotarLogger.Value.Debug("[-]", Array.Empty<object>());
+            LazyAnotarLogger.Value.Debug("[-]");
             return flag;
         }
 
@@ -160,8 +160,7 @@ namespace QuickControls.Connection.Communication
                     {
                         errValue = BluetoothSetServiceState(radioHandle, ref info, ref serviceRef, isEnable);
 
-                        var text = "SetAudioSyncService result " + errValue;
-                        LazyAnotarLogger.Value.Debug(text, Array.Empty<object>());
+                        LazyAnotarLogger.Value.Debug("SetAudioSyncService result " + errValue);
                         break;
                     }
 
@@ -186,7 +185,7 @@ namespace QuickControls.Connection.Communication
             }
             catch (Exception ex)
             {
-                LazyAnotarLogger.Value.Error(ex.Message, Array.Empty<object>());
+                LazyAnotarLogger.Value.Error(ex.Message);
             }
         }
 

@@ -113,7 +113,7 @@ namespace QuickControls.Common
             return JsonConvert.DeserializeObject<List<Tuple<string, GBWearableDeviceType>>>(_applicationDataContainer.Values[SUPPORTED_DEVICE_LIST] as string);
         }
 
-        public static void SetSupportedDeviceList(List<Tuple<string, GBWearableDeviceType>> ignoreList) => SaveValue(SUPPORTED_DEVICE_LIST, ignoreList);
+        public static void SetSupportedDeviceList(List<Tuple<string, GBWearableDeviceType>> supportedDeviceList) => SaveValue(SUPPORTED_DEVICE_LIST, supportedDeviceList);
 
         public static void AddToSupportedDeviceList(string deviceId, GBWearableDeviceType deviceType)
         {
@@ -121,15 +121,15 @@ namespace QuickControls.Common
 
             // Unlike the ignore list, there is no null check, so a stored JSON "null" makes the
             // Contains call throw.
-            var ignoreList = GetSupportedDeviceList();
-            if (ignoreList.Contains(Tuple.Create(deviceId, deviceType)))
+            var supportedDeviceList = GetSupportedDeviceList();
+            if (supportedDeviceList.Contains(Tuple.Create(deviceId, deviceType)))
             {
                 LazyAnotarLogger.Value.Debug($"{deviceId} already exists in supported list");
                 return;
             }
             Tuple<string, GBWearableDeviceType> device = new Tuple<String, GBWearableDeviceType>(deviceId, deviceType);
-            ignoreList.Add(device);
-            SaveValue(SUPPORTED_DEVICE_LIST, ignoreList);
+            supportedDeviceList.Add(device);
+            SaveValue(SUPPORTED_DEVICE_LIST, supportedDeviceList);
         }
 
         public static void SaveBluetoothDeviceForLePurpose(BudsDeviceForLE device)

@@ -102,8 +102,8 @@ namespace QuickControls.Connection
 
                 foreach(var foundDevice in foundBleDevices)
                 {
-                    if (foundDevice.Properties.TryGetValue("System.Devices.Aep.ContainerId", out var foundTContainerIdProperty) &&
-foundTContainerIdProperty is Guid foundContainerId)
+                    if (foundDevice.Properties.TryGetValue("System.Devices.Aep.ContainerId", out var foundContainerIdProperty) &&
+foundContainerIdProperty is Guid foundContainerId)
                     {
                         // Endpoints of one physical device share a container id; a pair of earbuds
                         // can yield several ids here.

@@ -262,15 +262,15 @@ namespace QuickControls.Connection
             try {
                 bool deviceFound = false;
                 if (this.pairedDevice.Name != null && this.pairedDevice.Name.Length > 0) {
-                    var kk = await DeviceInformation.FindAllAsync(BluetoothLEDevice.GetDeviceSelectorFromDeviceName(this.pairedDevice.Name));
-                    log.Debug($"{kk.Count} LE devices found with  name {this.pairedDevice.Name}" );
+                    var leDevicesWithName = await DeviceInformation.FindAllAsync(BluetoothLEDevice.GetDeviceSelectorFromDeviceName(this.pairedDevice.Name));
+                    log.Debug($"{leDevicesWithName.Count} LE devices found with  name {this.pairedDevice.Name}" );
                     // Unpairing by name is only tried when one or two LE entries match, so a
                     // name shared by more devices does not unpair unrelated hardware. With no
                     // match, the container id search below runs instead.
-                    if (kk.Count <= 2 && kk.Count > 0) {
+                    if (leDevicesWithName.Count <= 2 && leDevicesWithName.Count > 0) {
                         deviceFound = true;
-                        foreach (var k in kk) {
-                            var bleDevice = await BluetoothLEDevice.FromIdAsync(k.Id);
+                        foreach (var leDeviceInfo in leDevicesWithName) {
+                            var bleDevice = await BluetoothLEDevice.FromIdAsync(leDeviceInfo.Id);
                             var unPair = await bleDevice.DeviceInformation.Pairing.UnpairAsync();
                             log.Debug($"{bleDevice.Name} {bleDevice.DeviceInformation.Id} unpair async called, {unPair.Status}");
                         }
@@ -331,8 +331,8 @@ namespace QuickControls.Connection
                             log.Debug($"Property found for {bleDevice.Id} " + guidValue.ToString());
                             if (guidValue.ToString() == bluetoothContainerId) {
                                 log.Debug(bleDevice.Id + " to remove");
-                                var un = await bleDevice.Pairing.UnpairAsync();
-                                log.Debug($"{bleDevice.Name} {bleDevice.Id} unpair async called, {un.Status}");
+                                var unpairResult = await bleDevice.Pairing.UnpairAsync();
+                                log.Debug($"{bleDevice.Name} {bleDevice.Id} unpair async called, {unpairResult.Status}");
                             }
                         } else {
                             log.Debug("Property not found for " + bleDevice.Id);
